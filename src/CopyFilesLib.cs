@@ -175,9 +175,12 @@ namespace VaultLocalCopy
                         else
                         {
                             //Make sure we don't overwrite existing file
-                            strMoveDestinationFileOutOfWayIfNotEqual = strDestFile.Replace(".bak", "_old.bak");
+                            strMoveDestinationFileOutOfWayIfNotEqual = Path.ChangeExtension(strDestFile, null) + "_old.bak";
                             strStep = "renaming file in destination '" + strDestFile + "' to '" + strMoveDestinationFileOutOfWayIfNotEqual +"'";
                             System.IO.File.Move(strDestFile, strMoveDestinationFileOutOfWayIfNotEqual);
+                            // The old copy is recorded, so the clean-up keeps it if the copy below
+                            // fails. After a finished copy it is deleted below.
+                            CopiedFiles.Add(strMoveDestinationFileOutOfWayIfNotEqual);
                         }
                     }
                     if (bCopy == true)

@@ -111,10 +111,11 @@ namespace VaultLocalCopy
                 }
                 catch (Exception E)
                 {
-                    Console.Write("Error finding files to copy: " + E.Message);
-                    // A failure while listing source files ends the whole run, so any remaining
-                    // machines are skipped and the exit code stays zero.
-                    return;
+                    Console.WriteLine("Error finding files to copy: " + E.Message);
+                    // A failure while listing source files counts as a failed copy, and the run
+                    // goes on with the next machine.
+                    Success = false;
+                    continue;
                 }
 
                 for (int i = 0; i < CFL.FileCount; i++)
@@ -159,7 +160,7 @@ namespace VaultLocalCopy
                                 }
                             }
                             // Anything not written or matched this run is deleted, including the
-                            // _old.bak file from a failed copy and .bak files over an hour old.
+                            // partial file from a failed copy and .bak files over an hour old.
                             if (!bFound)
                             {
                                 //Not found it in list of copied files, so must be old copy - delete it
@@ -191,8 +192,8 @@ namespace VaultLocalCopy
             if (!Success)
             {
                 Console.WriteLine("Finished with errors");
-                // Exit code 999 signals that at least one copy failed. Listing and delete errors
-                // do not set it.
+                // Exit code 999 signals that at least one copy, or the listing of source files,
+                // failed. Delete errors do not set it.
                 System.Environment.Exit(999);
             }
 

@@ -138,8 +138,10 @@ namespace VaultLocalCopy.Tests
         {
             AddSource(@"sub/same.bak", "same");
             AddSource(@"sub/changed.bak", "before");
+            AddSource(@"sub/data.BAK", "before");
             Assert.Equal(0, Run("", "Disp1").ExitCode);
             string strChanged = AddSource(@"sub/changed.bak", "after the change");
+            string strUpper = AddSource(@"sub/data.BAK", "after the change");
             string strVault = Path.Combine(Share("Disp1"), "Vault");
             File.WriteAllText(Path.Combine(strVault, "sub/stale.bak"), "stale");
 
@@ -149,7 +151,8 @@ namespace VaultLocalCopy.Tests
             Assert.DoesNotContain(@"Finished copy to \\Disp1\QuanevelSQLBackups\Vault\sub\same.bak", Result.Output);
             Assert.Contains(@"Finished copy to \\Disp1\QuanevelSQLBackups\Vault\sub\changed.bak", Result.Output);
             AssertCopied(strChanged, Path.Combine(strVault, "sub/changed.bak"));
-            Assert.Equal(new[] { "changed.bak", "same.bak" }, Directory.GetFiles(Path.Combine(strVault, "sub")).Select(Path.GetFileName).OrderBy(s => s));
+            AssertCopied(strUpper, Path.Combine(strVault, "sub/data.BAK"));
+            Assert.Equal(new[] { "changed.bak", "data.BAK", "same.bak" }, Directory.GetFiles(Path.Combine(strVault, "sub")).Select(Path.GetFileName).OrderBy(s => s));
         }
 
         [Fact]
@@ -163,6 +166,17 @@ namespace VaultLocalCopy.Tests
             Assert.True(File.Exists(Path.Combine(Share("Disp1"), "Vault/a.bak")));
             Assert.Contains("Finished with errors", Result.Output);
             Assert.Equal(999 % 256, Result.ExitCode);
+
+            // A full destination: writes over 16 MB fail, so the changed 40 MB file stops midway
+            // and the old copy must stay.
+            using (FileStream Stream = File.OpenWrite(Path.Combine(m_strSource, "a.bak")))
+            {
+                Stream.SetLength(40 * 1024 * 1024);
+            }
+            Result = m_Prefix.Run("sh", "", "-c", "trap '' XFSZ; ulimit -f 32768; exec wine \"$@\"", "sh", Path.Combine(WinePrefix.RepoRoot, "out/VaultLocalCopy.exe"), "Disp1");
+            Assert.Equal(999 % 256, Result.ExitCode);
+            Assert.Equal(new[] { "a_old.bak" }, Directory.GetFiles(Path.Combine(Share("Disp1"), "Vault")).Select(Path.GetFileName));
+            Assert.Equal("top", File.ReadAllText(Path.Combine(Share("Disp1"), "Vault/a_old.bak")));
         }
 
         [Fact]
@@ -170,10 +184,11 @@ namespace VaultLocalCopy.Tests
         {
             Directory.Delete(m_strSource);
 
-            var Result = Run("", "Disp1");
+            var Result = Run("", "Disp1,Disp2");
 
-            Assert.Contains("Error finding files to copy", Result.Output);
+            Assert.Equal(2, Result.Output.Split("Error finding files to copy").Length - 1);
             Assert.Empty(Directory.GetFileSystemEntries(Share("Disp1")));
+            Assert.Equal(999 % 256, Result.ExitCode);
         }
 
         [Fact]
