@@ -85,26 +85,26 @@ namespace VaultLocalCopy
                     foreach (string strPattern in FilePatterns)
                     {
                         string[] FILES = Directory.GetFiles(CFL.SourceFolder, strPattern, SearchOption.AllDirectories);
-                        foreach (string strFyl in FILES)
+                        foreach (string strFile in FILES)
                         {
                             try
                             {
-                                if (File.Exists(strFyl))
+                                if (File.Exists(strFile))
                                 {
                                     //Only list files that aren't more than an hour old
-                                    FileInfo F = new FileInfo(strFyl);
+                                    FileInfo F = new FileInfo(strFile);
                                     // Only files written within the last hour are queued. Older
                                     // ones are never copied and can be removed by the clean-up
                                     // below.
                                     if (F.LastWriteTimeUtc >= DateTime.UtcNow.AddHours(-1))
                                     {
-                                        CFL.AddSourceFile(strFyl);
+                                        CFL.AddSourceFile(strFile);
                                     }
                                 }
                             }
                             catch (Exception E)
                             {
-                                Console.WriteLine("Error setting up to copy file " + strFyl + ": " + E.Message);
+                                Console.WriteLine("Error setting up to copy file " + strFile + ": " + E.Message);
                             }
                         }
                     }
